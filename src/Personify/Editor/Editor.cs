@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Personify.Editor;
 
@@ -37,6 +39,77 @@ public static class Ids
         if (string.IsNullOrEmpty(n)) return p;
         return p + "_" + n;
     }
+}
+
+/// <summary>
+/// A format-1 project as project.json held it; read only to migrate it, and as the shell that
+/// hands the preview a project's name and folder.
+/// </summary>
+public sealed class NpcProject
+{
+    public string Name { get; set; }
+    public string Author { get; set; }
+    public string PackId { get; set; }
+    public string ModVersion { get; set; }
+    public string Description { get; set; }
+    public string WebsiteUrl { get; set; }
+    public string License { get; set; }
+    public string IconSource { get; set; }
+    public bool? AutoRegister { get; set; }
+    public List<NpcDraft> Npcs { get; set; } = new();
+    /// Runtime only: the project's folder under the projects root.
+    [JsonIgnore] public string FolderName { get; set; }
+}
+
+/// <summary>One NPC of a format-1 project. The sections the editor never drew stay raw JSON.</summary>
+public sealed class NpcDraft
+{
+    public string Id { get; set; }
+    public string Name { get; set; }
+    public string SaveId { get; set; }
+    public AppearanceDraft Appearance { get; set; } = new();
+    public BehaviorDraft Behavior { get; set; }
+    public BackroomsDraft Backrooms { get; set; }
+    public JToken Spawn { get; set; }
+    public JToken Contact { get; set; }
+    public JToken Relationships { get; set; }
+    public JToken Customer { get; set; }
+    public JToken Dealer { get; set; }
+    public JToken Inventory { get; set; }
+    public JToken Schedule { get; set; }
+}
+
+/// <summary>
+/// A look as the preview character wears it. The initial values are the look of a key the file
+/// leaves out.
+/// </summary>
+public sealed class AppearanceDraft
+{
+    public float Gender { get; set; }
+    public float Height { get; set; } = 1f;
+    public float Weight { get; set; } = 0.5f;
+    public string SkinColor { get; set; } = "#F2D6C2";
+    public string HairPath { get; set; } = "";
+    public string HairColor { get; set; } = "#3B2A1E";
+    public float EyebrowScale { get; set; } = 1f;
+    public float EyebrowThickness { get; set; } = 1f;
+    public float EyebrowRestingHeight { get; set; }
+    public float EyebrowRestingAngle { get; set; }
+    public string LeftEyeLidColor { get; set; } = "#F2D6C2";
+    public string RightEyeLidColor { get; set; } = "#F2D6C2";
+    public float LeftEyeTop { get; set; } = 0.5f;
+    public float LeftEyeBottom { get; set; } = 0.5f;
+    public float RightEyeTop { get; set; } = 0.5f;
+    public float RightEyeBottom { get; set; } = 0.5f;
+    public string EyeballMaterial { get; set; } = "Default";
+    public string EyeBallTint { get; set; } = "#FFFFFF";
+    public float PupilDilation { get; set; } = 1f;
+    /// A missing flag means the eyelids take the skin colour.
+    public bool EyelidFollowsSkin { get; set; } = true;
+    public List<LayerDraft> FaceLayers { get; set; } = new();
+    public List<LayerDraft> BodyLayers { get; set; } = new();
+    public List<LayerDraft> Accessories { get; set; } = new();
+    public Dictionary<string, BoneDistortionDraft> Distortion { get; set; } = new();
 }
 
 public sealed class InkTattoo

@@ -48,7 +48,7 @@ namespace Personify.Project
                 // Overwrites any earlier backup, so a retry after a failed save does not stop at
                 // an existing project.v1.json.
                 File.Copy(v1File, Path.Combine(editorDir, "project.v1.json"), true);
-                if (!ProjectFiles.Save(p, force: true)) return null;
+                if (!ProjectFiles.Save(p, forceSnapshot: true)) return null;
                 File.Delete(v1File);
                 ProjectLog.Info($"[migrate] '{folder}': {v1.Npcs?.Count ?? 0} NPC(s) moved to format 2; backup in {PackProject.EditorDir}/project.v1.json.");
                 return p;

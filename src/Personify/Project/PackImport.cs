@@ -72,7 +72,7 @@ namespace Personify.Project
             if (ed["license"] == null) ed["license"] = "All rights reserved";
             ed["importedFrom"] = dir;
             if (!string.IsNullOrEmpty(installedAs)) ed["installedAs"] = installedAs;
-            if (!ProjectFiles.Save(p, force: true)) return null;
+            if (!ProjectFiles.Save(p, forceSnapshot: true)) return null;
             ProjectLog.Info($"[import] '{name}' ({p.Npcs.Count} NPC(s)) from {dir} -> project '{folder}'.");
             return p;
         }

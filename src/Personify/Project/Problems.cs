@@ -6,23 +6,6 @@ using System.Linq;
 
 namespace Personify.Project
 {
-    /// <summary>One finding of the validator, still severity-shaped so Install can fail on errors alone. points at the
-    /// culprit (npc index, one behavior step, or a pack-level field) so Enter can scroll there.</summary>
-    public sealed class Problem
-    {
-        public string severity;     // error | warning
-        public string code;
-        public string area;         // pack | npc | appearance | behavior | inventory | state | delivery | career | chain | backrooms
-        public string field;        // npcs[1].quest.steps[0].collectionSpot - what the fix means
-        public string arg;          // chips: the asset path
-        public string text;
-        /// <summary>
-        /// -1 in npc or step means the problem does not point at an NPC or a step.
-        /// </summary>
-        public int npc = -1;
-        public int step = -1;
-    }
-
     /// <summary>
     /// Reference checks against what the running game offers: seat paths and building ids. Holds id STRINGS only.
     /// </summary>

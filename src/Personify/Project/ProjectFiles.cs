@@ -113,7 +113,7 @@ public static class ProjectFiles
     }
 
     /// <summary>Creates a project folder with a new manifest.</summary>
-    public static PackProject Create(string name, string author)
+    public static PackProject Create(string name, string author = null)
     {
         string folder = FreeFolder(name);
         var p = new PackProject { Folder = folder, Dir = ProjectDir(folder),

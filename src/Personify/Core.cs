@@ -1,0 +1,30 @@
+using MelonLoader;
+using Personify.Host;
+using Personify.Project;
+
+[assembly: MelonInfo(typeof(Personify.Core), "Personify", WelteNia.ModVersion.Current, "WelteNia")]
+[assembly: MelonGame("TVGS", "Schedule I")]
+[assembly: MelonOptionalDependencies("SideHustle")]
+
+namespace Personify
+{
+    /// <summary>
+    /// The mod itself: MelonLoader creates it, and its hooks start every other part.
+    /// </summary>
+    public sealed class Core : MelonMod
+    {
+        /// <summary>Null until the mod is initialised; the world code logs through <c>Log?.</c>.</summary>
+        internal static MelonLogger.Instance Log;
+
+        public override void OnInitializeMelon()
+        {
+            Log = LoggerInstance;
+            ProjectLog.Info = m => Log.Msg(m);
+            ProjectLog.Warn = m => Log.Warning(m);
+            ProjectLog.Error = m => Log.Error(m);
+            ProjectFiles.Root = Editor.Paths.Projects;
+            Localization.Register();
+            Log.Msg($"Personify {WelteNia.ModVersion.Current} ready; projects in {ProjectFiles.Root}.");
+        }
+    }
+}

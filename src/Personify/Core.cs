@@ -1,4 +1,5 @@
 using MelonLoader;
+using Personify.Editor.World;
 using Personify.Host;
 using Personify.Project;
 
@@ -25,6 +26,12 @@ namespace Personify
             ProjectFiles.Root = Editor.Paths.Projects;
             Localization.Register();
             Log.Msg($"Personify {WelteNia.ModVersion.Current} ready; projects in {ProjectFiles.Root}.");
+        }
+
+        public override void OnSceneWasInitialized(int buildIndex, string sceneName)
+        {
+            // The main scene is the loaded save: the town is there to be captured.
+            if (sceneName == "Main") WorldCapture.OnMainScene();
         }
     }
 }

@@ -28,5 +28,13 @@ namespace Personify.Tests
         internal static Game Game => _game.Value;
 
         internal static string Run(string command) => Game.Execute(command);
+
+        /// <summary>Runs the commands and answers what the log said meanwhile.</summary>
+        internal static List<string> Said(params string[] commands)
+        {
+            var mark = Log.Count;
+            foreach (var c in commands) Run(c);
+            return Log.GetRange(mark, Log.Count - mark);
+        }
     }
 }

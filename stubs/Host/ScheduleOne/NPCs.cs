@@ -1,0 +1,19 @@
+// Stand-in for the game's NPCs (Il2CppScheduleOne.NPCs): the registry of every NPC in the world.
+using Il2CppScheduleOne.Map;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.NPCs
+{
+    public class NPC : MonoBehaviour
+    {
+        public string ID { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public EMapRegion Region { get; set; }
+    }
+
+    public static class NPCManager
+    {
+        public static Il2CppSystem.Collections.Generic.List<NPC> NPCRegistry { get; } = new();
+    }
+}

@@ -1,4 +1,5 @@
 using MelonLoader;
+using Personify.App;
 using Personify.Editor.World;
 using Personify.Host;
 using Personify.Project;
@@ -25,6 +26,7 @@ namespace Personify
             ProjectLog.Error = m => Log.Error(m);
             ProjectFiles.Root = Editor.Paths.Projects;
             Localization.Register();
+            PhoneApp.Register();
             Log.Msg($"Personify {WelteNia.ModVersion.Current} ready; projects in {ProjectFiles.Root}.");
         }
 

@@ -5,13 +5,16 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Il2CppScheduleOne.AvatarFramework.Animation;
+using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI.Phone.Map;
 using Il2CppScheduleOne.Vehicles;
 using MelonLoader;
 using Newtonsoft.Json.Linq;
+using Sideload.Api;
 using UnityEngine;
 
 namespace StandIn
@@ -41,6 +44,7 @@ namespace StandIn
             LoadGround((JObject)_town["ground"]);
             new GameObject("LoadManager").AddComponent<LoadManager>();
             Loader.Boot(UserData);
+            Loader.Start(new Sideload.SideloadMod(), Sideload.SideloadMod.Melon);
             Loader.LoadMod(Path.Combine(AppContext.BaseDirectory, "Personify.dll"));
             Loader.SceneLoaded(0, MenuScene);
         }
@@ -76,6 +80,12 @@ namespace StandIn
             util.OriginPoint = Spawn("Origin", map["origin"], util.transform).transform;
             util.EdgePoint = Spawn("Edge", null, util.transform).transform;
             util.EdgePoint.position = util.OriginPoint.position + new Vector3(half, 0, 0);
+
+            var player = Spawn("Player", _town["player"]["pos"]);
+            player.AddComponent<Player>();
+            player.AddComponent<PlayerMovement>();
+            player.transform.rotation = Quaternion.Euler(0, (float)_town["player"]["yaw"], 0);
+            Spawn("TimeManager", null).AddComponent<TimeManager>().CurrentTime = (int)_town["time"];
 
             var sprite = (JObject)map["sprite"];
             var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
@@ -129,6 +139,7 @@ namespace StandIn
                 npc.FirstName = (string)n["first"];
                 npc.LastName = (string)n["last"];
                 npc.Region = Enum.Parse<EMapRegion>((string)n["region"]);
+                npc.transform.rotation = Quaternion.Euler(0, (float?)n["yaw"] ?? 0, 0);
                 NPCManager.NPCRegistry.Add(npc);
             }
             LoadManager.Instance.IsGameLoaded = true;
@@ -159,6 +170,22 @@ namespace StandIn
                     if (rest == MainScene) LoadSave(); else UnloadSave();
                     Loader.SceneLoaded(rest == MainScene ? 1 : 0, rest);
                     return "scene " + rest;
+                case "call":
+                    var call = rest.Split(' ', 3);
+                    if (call.Length < 2) return "usage: call <surface-or-app> <name> [arg]";
+                    var target = Apps.Find(call[0]);
+                    if (target == null) return "no app or surface " + call[0];
+                    return target.Call(call[1], call.Length > 2 ? call[2].Replace("\\n", "\n") : "") ?? "no handler for " + call[1];
+                case "player":
+                    var p = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    if (p.Length < 3 || Player.Local == null) return "usage (in a save): player <x> <y> <z> [yaw]";
+                    Player.Local.transform.position = new Vector3(p[0], p[1], p[2]);
+                    if (p.Length > 3) Player.Local.transform.rotation = Quaternion.Euler(0, p[3], 0);
+                    return "player at " + Player.Local.transform.position;
+                case "time":
+                    if (!int.TryParse(rest, out var hhmm) || !TimeManager.InstanceExists) return "usage (in a save): time <hhmm>";
+                    TimeManager.Instance.CurrentTime = hhmm;
+                    return "time " + hhmm.ToString("0000");
                 case "console":
                     Il2CppScheduleOne.Console.SubmitCommand(rest);
                     return "";

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using MelonLoader;
+using Newtonsoft.Json.Linq;
 using StandIn;
 using Xunit;
 
@@ -20,14 +21,31 @@ namespace Personify.Tests
         {
             MelonLogger.Sink = Log.Add;
             var dir = Path.Combine(Path.GetTempPath(), "personify-tests-" + Guid.NewGuid().ToString("N"));
-            var game = new Game(Path.Combine(dir, "UserData"), Path.Combine(AppContext.BaseDirectory, "town.json"));
+            var userData = Path.Combine(dir, "UserData");
+            // A project from an earlier session, and Personnel's marker of a test launch for one of its NPCs.
+            var project = Path.Combine(userData, "Personify", "Projects", PhoneProject);
+            Directory.CreateDirectory(project);
+            File.WriteAllText(Path.Combine(project, "manifest.json"), @"{ ""name"": ""Phone Test"", ""schemaVersion"": 3,
+                ""personify"": { ""formatVersion"": 2 },
+                ""npcs"": [ { ""id"": ""phone_kyle"", ""name"": ""Kyle"", ""saveId"": ""kyle_cooley"" }, { ""id"": ""phone_zed"", ""name"": ""Zed"" } ] }");
+            Directory.CreateDirectory(Path.Combine(userData, "Personnel"));
+            File.WriteAllText(Path.Combine(userData, "Personnel", "launch.json"), @"{ ""npcId"": ""phone_kyle"" }");
+            var game = new Game(userData, Path.Combine(AppContext.BaseDirectory, "town.json"));
             game.Boot();
+            PhoneAtBoot = JObject.Parse(game.Execute("call personify-phone phone.init"));
             return game;
         });
+
+        internal const string PhoneProject = "Phone Test";
+        /// <summary>What the phone page's first call answered when the game had booted.</summary>
+        internal static JObject PhoneAtBoot;
 
         internal static Game Game => _game.Value;
 
         internal static string Run(string command) => Game.Execute(command);
+
+        /// <summary>A call of the phone page, answered as JSON.</summary>
+        internal static JObject Phone(string name, string arg = "") => JObject.Parse(Run($"call personify-phone {name} {arg}"));
 
         /// <summary>Runs the commands and answers what the log said meanwhile.</summary>
         internal static List<string> Said(params string[] commands)

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using Il2CppScheduleOne.NPCs;
-using Personify.Core;
+using static Personify.Core;
 
 namespace Personify.App;
 

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using MelonLoader.Utils;
 using Newtonsoft.Json.Linq;
-using Personify.Core;
+using static Personify.Core;
 using Personify.Project;
 
 namespace Personify.App;

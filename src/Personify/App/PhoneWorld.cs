@@ -4,7 +4,7 @@ using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
-using Personify.Core;
+using static Personify.Core;
 using UnityEngine;
 
 namespace Personify.App;

@@ -24,13 +24,19 @@ namespace MelonLoader
             var info = asm.GetCustomAttribute<MelonInfoAttribute>()
                 ?? throw new InvalidOperationException(file + " has no MelonInfo.");
             var melon = (MelonMod)Activator.CreateInstance(info.SystemType);
+            Start(melon, info);
+            return melon;
+        }
+
+        /// <summary>Registers a melon, applies its assembly's Harmony patches and initialises it.</summary>
+        public static void Start(MelonMod melon, MelonInfoAttribute info)
+        {
             melon.Info = info;
             melon.LoggerInstance = new MelonLogger.Instance(info.Name);
             MelonMod.RegisteredMelons.Add(melon);
-            new Harmony(info.Name).PatchAll(asm);
+            new Harmony(info.Name).PatchAll(melon.GetType().Assembly);
             melon.OnInitializeMelon();
             melon.LoggerInstance.Msg($"{info.Name} {info.Version} by {info.Author} loaded.");
-            return melon;
         }
 
         public static void SceneLoaded(int buildIndex, string sceneName)

@@ -11,6 +11,14 @@ namespace Il2CppScheduleOne.Map
     public class Map : Singleton<Map>
     {
         public MapRegionData[] Regions { get; set; }
+
+        /// <summary>The region whose outline holds the point; the first region's enum value elsewhere.</summary>
+        public EMapRegion GetRegionFromPosition(Vector3 position)
+        {
+            foreach (var r in Regions)
+                if (r.RegionBounds.IsPointInsidePolygon(position)) return r.Region;
+            return default;
+        }
     }
 
     public class MapRegionData

@@ -10,6 +10,7 @@ namespace Il2CppScheduleOne.NPCs
         public string FirstName { get; set; }
         public string LastName { get; set; }
         public EMapRegion Region { get; set; }
+        public AvatarFramework.Avatar Avatar { get; set; }
     }
 
     public static class NPCManager

@@ -34,6 +34,33 @@ namespace UnityEngine
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
+    /// <summary>A rotation; the stand-in keeps it as yaw (around y) then pitch (around x), in degrees.</summary>
+    public struct Quaternion
+    {
+        private readonly float _yaw, _pitch;
+        private Quaternion(float yaw, float pitch) { _yaw = yaw; _pitch = pitch; }
+
+        public static Quaternion identity => default;
+        public static Quaternion Euler(float x, float y, float z) => new(y, x);
+
+        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+        {
+            var flat = MathF.Sqrt(forward.x * forward.x + forward.z * forward.z);
+            return new(MathF.Atan2(forward.x, forward.z) * 180f / MathF.PI, -MathF.Atan2(forward.y, flat) * 180f / MathF.PI);
+        }
+
+        public Vector3 eulerAngles => new(((_pitch % 360f) + 360f) % 360f, ((_yaw % 360f) + 360f) % 360f, 0);
+
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            float p = q._pitch * MathF.PI / 180f, y = q._yaw * MathF.PI / 180f;
+            // pitch turns about x, then yaw about y
+            float vy = v.y * MathF.Cos(p) - v.z * MathF.Sin(p), vz = v.y * MathF.Sin(p) + v.z * MathF.Cos(p);
+            return new(v.x * MathF.Cos(y) + vz * MathF.Sin(y), vy, -v.x * MathF.Sin(y) + vz * MathF.Cos(y));
+        }
+    }
+
     public static class Mathf
     {
         public static int Max(int a, int b) => Math.Max(a, b);

@@ -106,6 +106,9 @@ namespace UnityEngine
 
         /// <summary>The world position; a child does not move with its parent here.</summary>
         public Vector3 position { get; set; }
+        public Quaternion rotation { get; set; } = Quaternion.identity;
+        public Vector3 eulerAngles => rotation.eulerAngles;
+        public Vector3 forward => rotation * Vector3.forward;
         public Transform parent => _parent;
 
         public void SetParent(Transform parent, bool worldPositionStays)

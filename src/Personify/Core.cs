@@ -1,3 +1,4 @@
+using System.Linq;
 using MelonLoader;
 using Personify.App;
 using Personify.Editor.World;
@@ -27,6 +28,9 @@ namespace Personify
             ProjectFiles.Root = Editor.Paths.Projects;
             Localization.Register();
             PhoneApp.Register();
+            // Side Hustle is optional: its API is touched only once it is known to be loaded.
+            if (MelonMod.RegisteredMelons.Any(m => m.Info?.Name == "SideHustle")) SideHustleLink.Register(WelteNia.ModVersion.Current);
+            else Log.Msg("Side Hustle is not loaded - the editor has no way in.");
             Log.Msg($"Personify {WelteNia.ModVersion.Current} ready; projects in {ProjectFiles.Root}.");
         }
 
@@ -35,5 +39,10 @@ namespace Personify
             // The main scene is the loaded save: the town is there to be captured.
             if (sceneName == "Main") WorldCapture.OnMainScene();
         }
+
+        public override void OnUpdate() => EditorHost.Tick();
+
+        /// <summary>Edits still inside the autosave delay are written before the game closes.</summary>
+        public override void OnApplicationQuit() => EditorHost.Session?.Flush();
     }
 }

@@ -4,12 +4,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.AvatarFramework;
 using Il2CppScheduleOne.AvatarFramework.Animation;
+using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.UI.MainMenu;
 using Il2CppScheduleOne.UI.Phone.Map;
 using Il2CppScheduleOne.Vehicles;
 using MelonLoader;
@@ -29,6 +33,7 @@ namespace StandIn
         private JObject _town;
         /// <summary>The objects of the main scene, gone when the menu loads again.</summary>
         private readonly List<GameObject> _scene = new();
+        private GameObject _menu;
 
         public Game(string userData, string townFile)
         {
@@ -42,11 +47,55 @@ namespace StandIn
             _town = JObject.Parse(File.ReadAllText(_townFile));
             Application.version = (string)_town["gameVersion"];
             LoadGround((JObject)_town["ground"]);
+            LoadResources();
             new GameObject("LoadManager").AddComponent<LoadManager>();
+            var registry = new GameObject("Registry").AddComponent<Registry>();
+            foreach (var i in _town["items"])
+                registry.GetAllItems().Add(new ItemDefinition { ID = (string)i["id"], Name = (string)i["name"], Category = Enum.Parse<EItemCategory>((string)i["category"]) });
             Loader.Boot(UserData);
             Loader.Start(new Sideload.SideloadMod(), Sideload.SideloadMod.Melon);
+            Loader.Start(new SideHustle.SideHustleMod(), SideHustle.SideHustleMod.Melon);
             Loader.LoadMod(Path.Combine(AppContext.BaseDirectory, "Personify.dll"));
+            LoadMenu();
             Loader.SceneLoaded(0, MenuScene);
+        }
+
+        /// <summary>The avatar assets (a small bitmap of its colour each, clear without one) and the product effects.</summary>
+        private void LoadResources()
+        {
+            foreach (var folder in (JObject)_town["resources"])
+                foreach (var asset in (JObject)folder.Value)
+                    Resources.Add(folder.Key + "/" + asset.Key, Texture2D.Filled(4, 4, Color32Of((string)asset.Value, 255)));
+            foreach (var e in _town["effects"])
+                Resources.Add($"Properties/Tier{(int)e["tier"]}/{(string)e["id"]}", new Effect { ID = (string)e["id"], Name = (string)e["name"], Tier = (int)e["tier"] });
+        }
+
+        private static Color32 Color32Of(string hex, byte alpha)
+        {
+            if (hex == null) return new Color32(0, 0, 0, 0);
+            var v = Convert.ToInt32(hex.TrimStart('#'), 16);
+            return new Color32((byte)(v >> 16), (byte)(v >> 8), (byte)v, alpha);
+        }
+
+        private static Color ColorOf(string hex) => Color32Of(hex, 255);
+
+        /// <summary>The main menu: its character stands there in the look of town.json.</summary>
+        private void LoadMenu()
+        {
+            var c = _town["menuCharacter"];
+            _menu = new GameObject("MainMenuRig");
+            var avatar = _menu.AddComponent<Avatar>();
+            _menu.AddComponent<MainMenuRig>().Avatar = avatar;
+            List<AvatarLayer> Layers(string key) => c[key].Select(l => new AvatarLayer { Path = (string)l[0], Tint = ColorOf((string)l[1]) }).ToList();
+            avatar.LoadAvatarSettings(new AvatarSettings
+            {
+                Gender = (float)c["gender"], Height = (float)c["height"], Weight = (float)c["weight"],
+                SkinColor = ColorOf((string)c["skin"]), HairPath = (string)c["hair"], HairColor = ColorOf((string)c["hairColor"]),
+                EyebrowScale = 1, EyebrowThickness = 1, LeftEyeLidColor = ColorOf((string)c["skin"]), RightEyeLidColor = ColorOf((string)c["skin"]),
+                LeftEyeTop = 0.5f, LeftEyeBottom = 0.5f, RightEyeTop = 0.5f, RightEyeBottom = 0.5f,
+                EyeballMaterial = "Default", EyeBallTint = ColorOf("#FFFFFF"), PupilDilation = 1,
+                FaceLayers = Layers("face"), BodyLayers = Layers("body"), Accessories = Layers("accessories"),
+            });
         }
 
         private static void LoadGround(JObject g)
@@ -74,6 +123,7 @@ namespace StandIn
         private void LoadSave()
         {
             UnloadSave();
+            UnityEngine.Object.Destroy(_menu);
             var map = (JObject)_town["map"];
             var util = Spawn("MapPositionUtility", null).AddComponent<MapPositionUtility>();
             var half = (float)map["half"];
@@ -167,15 +217,23 @@ namespace StandIn
                     return $"frame {Time.frameCount}";
                 case "scene":
                     if (rest.Length == 0) return "usage: scene <name>";
-                    if (rest == MainScene) LoadSave(); else UnloadSave();
+                    if (rest == MainScene) LoadSave();
+                    else { UnloadSave(); if (_menu == null) LoadMenu(); }
                     Loader.SceneLoaded(rest == MainScene ? 1 : 0, rest);
                     return "scene " + rest;
                 case "call":
                     var call = rest.Split(' ', 3);
                     if (call.Length < 2) return "usage: call <surface-or-app> <name> [arg]";
-                    var target = Apps.Find(call[0]);
+                    var target = CallTarget.Find(call[0]);
                     if (target == null) return "no app or surface " + call[0];
                     return target.Call(call[1], call.Length > 2 ? call[2].Replace("\\n", "\n") : "") ?? "no handler for " + call[1];
+                case "hub":
+                    return string.Join("\n", SideHustle.API.Gamemodes.Select(g => $"{g.Id}  {g.DisplayName} - {g.Description}"
+                        + (g.IconResource != null ? $" (icon {g.IconResource})" : "") + (SideHustle.API.Running == g ? " [running]" : "")));
+                case "launch":
+                    return SideHustle.API.Launch(rest) ? "launched " + rest : "no gamemode " + rest + " to launch";
+                case "exit":
+                    return SideHustle.API.ExitToHub() ? "in the hub" : "already in the hub";
                 case "player":
                     var p = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                     if (p.Length < 3 || Player.Local == null) return "usage (in a save): player <x> <y> <z> [yaw]";

@@ -44,6 +44,13 @@ namespace Personify.Tests
 
         internal static string Run(string command) => Game.Execute(command);
 
+        /// <summary>A call of the editor page, answered as JSON; the editor is opened from the hub first.</summary>
+        internal static JToken EditorCall(string name, string arg = "")
+        {
+            if (Sideload.Api.CallTarget.Find("personify-editor") == null) Run("launch weltenia.personify");
+            return JToken.Parse(Run($"call personify-editor {name} {arg}"));
+        }
+
         /// <summary>A call of the phone page, answered as JSON.</summary>
         internal static JObject Phone(string name, string arg = "") => JObject.Parse(Run($"call personify-phone {name} {arg}"));
 

@@ -4,6 +4,7 @@ using System.Linq;
 using MelonLoader;
 using MelonLoader.Utils;
 using Newtonsoft.Json.Linq;
+using Personify.Project;
 
 namespace Personify.Host;
 

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Personify.Editor;
 using Personify.Editor.World;
+using Personify.Project;
 
 namespace Personify.Host;
 
@@ -97,6 +99,23 @@ internal static class WorldBridge
                 ["code"] = v.Code, ["label"] = v.Label,
             })),
         };
+    }
+
+    /// The buildings the capture saw without a door; null without a captured world.
+    internal static ISet<string> DoorlessBuildings()
+    {
+        WorldData world = WorldData.Current;
+        return world == null ? null : new HashSet<string>(world.Doorless, StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// The captured seat paths and building names the schedule steps are checked against; null
+    /// without a captured world.
+    internal static WorldRefs Refs()
+    {
+        WorldData world = WorldData.Current;
+        return world == null ? null : new WorldRefs(
+            world.Places.Where(p => p.Kind == "seat").Select(p => p.Path),
+            world.Places.Where(p => p.Kind == "building").Select(p => p.Name));
     }
 
     /// A clicked spot, snapped to the ground: the snapped point, its region and

@@ -10,7 +10,6 @@ namespace Sideload.Api
 {
     public static class Apps
     {
-        private static readonly Dictionary<string, AppHandle> _apps = new();
 
         /// <summary>True once the Sideload mod has started.</summary>
         public static bool Available { get; internal set; }
@@ -19,12 +18,20 @@ namespace Sideload.Api
         public static AppHandle Register(string appId, string bundle, string title, string label)
         {
             var app = new AppHandle(appId, new Bundle(bundle), title, label);
-            _apps[appId] = app;
+            CallTarget.Targets[appId] = app;
             return app;
         }
+    }
 
-        /// <summary>The app or null; for the stand-in game.</summary>
-        public static AppHandle Find(string appId) => _apps.TryGetValue(appId, out var a) ? a : null;
+    /// <summary>Full-screen pages a mod mounts over the game, such as an editor.</summary>
+    public static class Surfaces
+    {
+        public static SurfaceHandle Open(string id, string bundle, string title)
+        {
+            var surface = new SurfaceHandle(id, new Bundle(bundle), title);
+            CallTarget.Targets[id] = surface;
+            return surface;
+        }
     }
 
     /// <summary>A web bundle: each file is the embedded resource "&lt;prefix&gt;.&lt;path with dots&gt;".</summary>
@@ -55,6 +62,11 @@ namespace Sideload.Api
     /// <summary>What a page can call: handlers by name, each taking and answering a string.</summary>
     public abstract class CallTarget
     {
+        internal static readonly Dictionary<string, CallTarget> Targets = new();
+
+        /// <summary>The mounted app or surface with that id, or null; for the stand-in game.</summary>
+        public static CallTarget Find(string id) => Targets.TryGetValue(id, out var t) ? t : null;
+
         private readonly Dictionary<string, Func<string, string>> _handlers = new();
         public string Id { get; }
         public Bundle Bundle { get; }
@@ -78,5 +90,30 @@ namespace Sideload.Api
         internal AppHandle(string id, Bundle bundle, string title, string label) : base(id, bundle) { Title = title; Label = label; }
 
         public void Orientation(params string[] orientations) => Orientations = orientations;
+    }
+}
+
+namespace Sideload.Api
+{
+    /// <summary>A mounted page: calls, events and pictures for it, and Close to take it down.</summary>
+    public sealed class SurfaceHandle : CallTarget
+    {
+        public string Title { get; }
+        /// <summary>Every event sent to the page, in order, as (name, JSON payload).</summary>
+        public List<(string name, string payload)> Events { get; } = new();
+        /// <summary>The pictures the page shows as s1://name.</summary>
+        public Dictionary<string, byte[]> Images { get; } = new();
+
+        internal SurfaceHandle(string id, Bundle bundle, string title) : base(id, bundle) { Title = title; }
+
+        public void Emit(string name, string payload)
+        {
+            Events.Add((name, payload));
+            MelonLoader.MelonLogger.Sink($"[Sideload] event {Id} {name} {payload}");
+        }
+
+        public void PublishImage(string name, byte[] png) => Images[name] = png;
+
+        public void Close() => Targets.Remove(Id);
     }
 }

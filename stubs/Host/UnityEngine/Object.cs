@@ -106,10 +106,13 @@ namespace UnityEngine
 
         /// <summary>The world position; a child does not move with its parent here.</summary>
         public Vector3 position { get; set; }
+        public Vector3 localScale { get; set; } = new(1, 1, 1);
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
         public Transform parent => _parent;
+
+        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

@@ -55,6 +55,23 @@ namespace UnityEngine
         }
 
         public void Apply() { }
+
+        public Color32[] GetPixels32()
+        {
+            var px = new Color32[width * height];
+            for (var i = 0; i < px.Length; i++) px[i] = new Color32(Pixels[i * 4], Pixels[i * 4 + 1], Pixels[i * 4 + 2], Pixels[i * 4 + 3]);
+            return px;
+        }
+
+        /// <summary>A texture of one colour; for the stand-in game's assets.</summary>
+        public static Texture2D Filled(int w, int h, Color32 c)
+        {
+            var t = new Texture2D(w, h, TextureFormat.RGBA32, false);
+            for (var i = 0; i < t.Pixels.Length; i += 4) { t.Pixels[i] = c.r; t.Pixels[i + 1] = c.g; t.Pixels[i + 2] = c.b; t.Pixels[i + 3] = c.a; }
+            return t;
+        }
+
+        public Il2CppStructArray<byte> GetRawTextureData() => (byte[])Pixels.Clone();
     }
 
     public class RenderTexture : Texture
@@ -62,6 +79,9 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { Resize(width, height); }
+
+        public int antiAliasing { get; set; } = 1;
+        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format) => new(width, height, depth, format);
         public static void ReleaseTemporary(RenderTexture temp) => Destroy(temp);

@@ -211,6 +211,7 @@ public static class WorldCapture
             var doors = building.Doors;
             if (doors != null && doors.Length > 0 && doors[0] != null)
                 pos = doors[0].AccessPoint != null ? doors[0].AccessPoint.position : doors[0].transform.position;
+            else w.Doorless.Add(building.BuildingName);
             w.Places.Add(new Place { Kind = "building", Name = building.BuildingName, X = pos.x, Y = pos.y, Z = pos.z });
             b++;
         }

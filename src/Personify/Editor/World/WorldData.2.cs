@@ -35,6 +35,8 @@ namespace Personify.Editor.World
         [JsonProperty("places")]   public List<Place>      Places   { get; set; } = new List<Place>();
         [JsonProperty("vehicles")] public List<VehicleType> Vehicles { get; set; } = new List<VehicleType>();
         [JsonProperty("npcs")]     public List<NpcEntry>   Npcs    { get; set; } = new List<NpcEntry>();
+        /// <summary>The buildings the capture found without a door, which no NPC can enter.</summary>
+        [JsonProperty("doorless")] public List<string>     Doorless { get; set; } = new List<string>();
 
         /// Side length, in metres, of one cell of the region grid, or 0 without one.
         [JsonProperty("regionCell")] public float RegionCell { get; set; }

@@ -36,21 +36,21 @@ namespace Personify.Tests
             Assert.Equal("Docks", world.RegionAt(new UnityEngine.Vector3(20, 0, -100)));
             Assert.Null(world.RegionAt(new UnityEngine.Vector3(150, 0, -150)));
 
-            var stamp = (string)w["capturedUtc"];
+            var stamp = (System.DateTime)w["capturedUtc"];
             var said = TestGame.Said("scene Menu", "scene Main", "frames 400");
             Assert.Contains(said, l => l.Contains("capture for game 0.4.2f9 is present - skipping."));
-            Assert.Equal(stamp, (string)World()["capturedUtc"]);
+            Assert.Equal(stamp, (System.DateTime)World()["capturedUtc"]);
         }
 
         [Fact]
         public void TheConsoleCommandRecapturesAndOtherLinesReachTheGame()
         {
             TestGame.Said("scene Menu", "scene Main", "frames 400");
-            var stamp = (string)World()["capturedUtc"];
+            var stamp = (System.DateTime)World()["capturedUtc"];
 
             var said = TestGame.Said("console personify capture", "frames 400");
             Assert.Contains(said, l => l.Contains("capture requested from the console"));
-            Assert.NotEqual(stamp, (string)World()["capturedUtc"]);
+            Assert.NotEqual(stamp, (System.DateTime)World()["capturedUtc"]);
 
             said = TestGame.Said("console personify");
             Assert.Contains(said, l => l.Contains("personify capture - read the map, places and ground again"));

@@ -55,6 +55,16 @@ namespace StandIn
             Loader.Boot(UserData);
             Loader.Start(new Sideload.SideloadMod(), Sideload.SideloadMod.Melon);
             Loader.Start(new SideHustle.SideHustleMod(), SideHustle.SideHustleMod.Melon);
+            // The save slots live beside UserData, as the game keeps them apart from the mods.
+            LoadManager.SavesRoot = Path.Combine(Path.GetDirectoryName(UserData), "Saves");
+            foreach (var save in _town["saves"])
+            {
+                var dir = Path.Combine(LoadManager.SavesRoot, "SaveGame_" + (int)save["slot"]);
+                if (Directory.Exists(dir)) continue;
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(Path.Combine(dir, "Game.json"), new JObject { ["OrganisationName"] = save["org"] }.ToString());
+            }
+            Loader.LoadMod(Path.Combine(AppContext.BaseDirectory, "Personnel.dll"));
             Loader.LoadMod(Path.Combine(AppContext.BaseDirectory, "Personify.dll"));
             LoadMenu();
             Loader.SceneLoaded(0, MenuScene);
@@ -184,7 +194,21 @@ namespace StandIn
             }
             foreach (var n in _town["npcs"])
             {
-                var npc = Spawn((string)n["first"] + " " + (string)n["last"], n["pos"]).AddComponent<NPC>();
+                var go = Spawn((string)n["first"] + " " + (string)n["last"], n["pos"]);
+                NPC npc = (string)n["role"] switch
+                {
+                    "police" => go.AddComponent<Il2CppScheduleOne.Police.PoliceOfficer>(),
+                    "dealer" => go.AddComponent<Il2CppScheduleOne.Economy.Dealer>(),
+                    "supplier" => go.AddComponent<Il2CppScheduleOne.Economy.Supplier>(),
+                    _ => go.AddComponent<NPC>(),
+                };
+                if ((string)n["role"] == "customer") go.AddComponent<Il2CppScheduleOne.Economy.Customer>();
+                npc.Avatar = go.AddComponent<Avatar>();
+                npc.Avatar.LoadAvatarSettings(new AvatarSettings
+                {
+                    SkinColor = ColorOf((string)n["skin"]), HairPath = (string)n["hair"], HairColor = ColorOf("#2E1E14"),
+                    BodyLayers = { new AvatarLayer { Path = "Avatar/Layers/Top/Hoodie", Tint = ColorOf("#808080") } },
+                });
                 npc.ID = (string)n["id"];
                 npc.FirstName = (string)n["first"];
                 npc.LastName = (string)n["last"];

@@ -46,6 +46,7 @@ new Thread(() =>
             var reply = game.Execute(line);
             if (reply.Length > 0) Console.WriteLine("> " + reply);
             quit |= line.Trim() == "quit";
+            if (UnityEngine.Application.QuitRequested && !quit) { Console.WriteLine("> the game closes"); quit = true; }
         });
     }
     work.Add(() => { if (!quit) game.Execute("quit"); quit = true; });

@@ -140,7 +140,7 @@ namespace Personify.Tests
             wall = EditorCall("faces.wall");
             Assert.False((bool)wall["rendering"]);
             Assert.Equal(new[] { "Ana", "Ben" }, wall["faces"].Select(f => (string)f["name"]));
-            var images = ((SurfaceHandle)CallTarget.Find("personify-editor")).Images;
+            var images = EditorSurface.Images;
             Assert.All(wall["faces"], f => Assert.True(images.ContainsKey(((string)f["image"]).Substring(5))));
         }
 

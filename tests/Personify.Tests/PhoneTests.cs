@@ -95,13 +95,22 @@ namespace Personify.Tests
         }
 
         [Fact]
-        public void ApplyLookInstallsThePackAndWithoutPersonnelWaitsForTheNextLoad()
+        public void ApplyLookInstallsThePackAndPutsTheLookOnTheLiveNpc()
         {
+            var p = ProjectFiles.Load(PhoneProject, false);
+            p.FindNpc("phone_kyle")["appearance"] = JObject.Parse("{\"hairPath\":\"Avatar/Hair/Bob\",\"skinColor\":\"#6B4630\"}");
+            ProjectFiles.Save(p);
+            InSave();
             var r = Phone("phone.look", Kyle);
-            Assert.True((bool)r["ok"]);
-            Assert.Equal("Installed. The look changes on the next save load.", (string)r["msg"]);
+            Assert.Equal("Look applied.", (string)r["msg"]);
             var installed = JObject.Parse(File.ReadAllText(Path.Combine(Game.UserData, "Personnel", "Packs", PhoneProject, "manifest.json")));
             Assert.Contains(installed["npcs"], n => (string)n["id"] == "phone_kyle");
+            var kyle = Il2CppScheduleOne.NPCs.NPCManager.NPCRegistry.Single(n => n.ID == "kyle_cooley");
+            Assert.Equal("Avatar/Hair/Bob", kyle.Avatar.CurrentSettings.HairPath);
+
+            r = Phone("phone.look", Zed);
+            Assert.True((bool)r["ok"]);
+            Assert.Equal("Installed. Zed is not in this world.", (string)r["msg"]);
         }
 
         [Fact]

@@ -199,7 +199,7 @@ namespace Personify.Tests
             Assert.True((bool)map["hasMap"]);
             Assert.Equal("s1://personify-map", (string)map["image"]);
             Assert.Contains(map["places"], p => (string)p["kind"] == "carpark");
-            Assert.True(((SurfaceHandle)CallTarget.Find("personify-editor")).Images.ContainsKey("personify-map"));
+            Assert.True(EditorSurface.Images.ContainsKey("personify-map"));
 
             var ground = EditorCall("world.ground", "{\"x\":10.3,\"z\":-100}");
             Assert.Equal((0.5, "Docks", true), ((double)ground["y"], (string)ground["region"], (bool)ground["walkable"]));

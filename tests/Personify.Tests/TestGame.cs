@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using MelonLoader;
 using Newtonsoft.Json.Linq;
 using StandIn;
@@ -30,6 +31,11 @@ namespace Personify.Tests
                 ""npcs"": [ { ""id"": ""phone_kyle"", ""name"": ""Kyle"", ""saveId"": ""kyle_cooley"" }, { ""id"": ""phone_zed"", ""name"": ""Zed"" } ] }");
             Directory.CreateDirectory(Path.Combine(userData, "Personnel"));
             File.WriteAllText(Path.Combine(userData, "Personnel", "launch.json"), @"{ ""npcId"": ""phone_kyle"" }");
+            // The vault stand-in listens on a port no other run holds.
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            File.WriteAllText(Path.Combine(userData, "Personnel", "vault.json"), $"{{ \"port\": {((System.Net.IPEndPoint)probe.LocalEndpoint).Port} }}");
+            probe.Stop();
             var game = new Game(userData, Path.Combine(AppContext.BaseDirectory, "town.json"));
             game.Boot();
             PhoneAtBoot = JObject.Parse(game.Execute("call personify-phone phone.init"));
@@ -47,9 +53,39 @@ namespace Personify.Tests
         /// <summary>A call of the editor page, answered as JSON; the editor is opened from the hub first.</summary>
         internal static JToken EditorCall(string name, string arg = "")
         {
-            if (Sideload.Api.CallTarget.Find("personify-editor") == null) Run("launch weltenia.personify");
+            _ = EditorSurface;
             return JToken.Parse(Run($"call personify-editor {name} {arg}"));
         }
+
+        /// <summary>The editor's surface; the editor is opened from the hub first.</summary>
+        internal static Sideload.Api.SurfaceHandle EditorSurface
+        {
+            get
+            {
+                if (Sideload.Api.CallTarget.Find("personify-editor") == null) Run("launch weltenia.personify");
+                return (Sideload.Api.SurfaceHandle)Sideload.Api.CallTarget.Find("personify-editor");
+            }
+        }
+
+        /// <summary>The events the editor page received since the mark.</summary>
+        internal static List<(string name, JToken payload)> Events(int mark = 0) =>
+            EditorSurface.Events.Skip(mark)
+                .Select(e => (e.name, JToken.Parse(e.payload))).ToList();
+
+        /// <summary>Runs frames until the page has an event of that name after the mark (answers arrive from other threads).</summary>
+        internal static JToken WaitForEvent(string name, int mark = 0)
+        {
+            for (var i = 0; i < 500; i++)
+            {
+                var hit = Events(mark).FirstOrDefault(e => e.name == name);
+                if (hit.name != null) return hit.payload;
+                Run("frames 1");
+                System.Threading.Thread.Sleep(10);
+            }
+            throw new TimeoutException("no event " + name);
+        }
+
+        internal static int EventCount => Events().Count;
 
         /// <summary>A call of the phone page, answered as JSON.</summary>
         internal static JObject Phone(string name, string arg = "") => JObject.Parse(Run($"call personify-phone {name} {arg}"));

@@ -18,3 +18,16 @@ namespace Il2CppScheduleOne.NPCs
         public static Il2CppSystem.Collections.Generic.List<NPC> NPCRegistry { get; } = new();
     }
 }
+
+namespace Il2CppScheduleOne.Economy
+{
+    /// <summary>An NPC who buys product.</summary>
+    public class Customer : UnityEngine.MonoBehaviour { }
+    public class Dealer : NPCs.NPC { }
+    public class Supplier : NPCs.NPC { }
+}
+
+namespace Il2CppScheduleOne.Police
+{
+    public class PoliceOfficer : NPCs.NPC { }
+}

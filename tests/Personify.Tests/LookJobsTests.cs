@@ -22,13 +22,6 @@ namespace Personify.Tests
             return file;
         }
 
-        private static string OpenNew(string name)
-        {
-            string folder = (string)EditorCall("projects.create", new JObject { ["name"] = name }.ToString())["folder"];
-            EditorCall("projects.open", folder);
-            return folder;
-        }
-
         private static JObject Added(string name, string look)
         {
             var state = EditorCall("npc.add", new JObject { ["name"] = name, ["look"] = look }.ToString());

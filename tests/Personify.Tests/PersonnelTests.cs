@@ -16,13 +16,6 @@ namespace Personify.Tests
 
         private static void SaveLoaded() { Run("scene Menu"); Run("scene Main"); }
 
-        private static string OpenNew(string name, string author = "")
-        {
-            string folder = (string)EditorCall("projects.create", new JObject { ["name"] = name, ["author"] = author }.ToString())["folder"];
-            EditorCall("projects.open", folder);
-            return folder;
-        }
-
         private static string Add(string name) => (string)EditorCall("npc.add", new JObject { ["name"] = name, ["look"] = "menu" }.ToString())["added"];
 
         /// <summary>Exports the NPC's card and answers the cards.exported event.</summary>

@@ -16,14 +16,6 @@ namespace Personify.Tests
     {
         private static string PacksRoot => Path.Combine(Game.UserData, "Personnel", "Packs");
 
-        /// <summary>A new project, open in the editor.</summary>
-        private static string OpenNew(string name)
-        {
-            string folder = (string)EditorCall("projects.create", new JObject { ["name"] = name }.ToString())["folder"];
-            EditorCall("projects.open", folder);
-            return folder;
-        }
-
         private static JObject OnDisk(string folder) => JObject.Parse(File.ReadAllText(Path.Combine(ProjectFiles.ProjectDir(folder), "manifest.json")));
 
         private static string Add(string name, string role = null) =>

@@ -57,6 +57,14 @@ namespace Personify.Tests
             return JToken.Parse(Run($"call personify-editor {name} {arg}"));
         }
 
+        /// <summary>A new project, open in the editor; answers its folder.</summary>
+        internal static string OpenNew(string name, string author = null)
+        {
+            string folder = (string)EditorCall("projects.create", new JObject { ["name"] = name, ["author"] = author }.ToString())["folder"];
+            EditorCall("projects.open", folder);
+            return folder;
+        }
+
         /// <summary>The editor's surface; the editor is opened from the hub first.</summary>
         internal static Sideload.Api.SurfaceHandle EditorSurface
         {

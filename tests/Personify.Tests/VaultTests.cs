@@ -25,8 +25,7 @@ namespace Personify.Tests
         private static (string file, string code) ExportedCard(string name)
         {
             Run("scene Menu");
-            string folder = (string)EditorCall("projects.create", new JObject { ["name"] = name }.ToString())["folder"];
-            EditorCall("projects.open", folder);
+            OpenNew(name);
             string id = (string)EditorCall("npc.add", new JObject { ["name"] = name, ["look"] = "menu" }.ToString())["added"];
             int mark = EventCount;
             EditorCall("cards.export", id);

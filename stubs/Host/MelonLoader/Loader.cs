@@ -41,7 +41,6 @@ namespace MelonLoader
 
         public static void SceneLoaded(int buildIndex, string sceneName)
         {
-            foreach (var m in MelonMod.RegisteredMelons.ToArray()) m.OnSceneWasLoaded(buildIndex, sceneName);
             foreach (var m in MelonMod.RegisteredMelons.ToArray()) m.OnSceneWasInitialized(buildIndex, sceneName);
         }
 

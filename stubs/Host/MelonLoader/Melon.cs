@@ -11,7 +11,6 @@ namespace MelonLoader
         public MelonLogger.Instance LoggerInstance { get; internal set; }
 
         public virtual void OnInitializeMelon() { }
-        public virtual void OnSceneWasLoaded(int buildIndex, string sceneName) { }
         public virtual void OnSceneWasInitialized(int buildIndex, string sceneName) { }
         public virtual void OnUpdate() { }
         public virtual void OnApplicationQuit() { }

@@ -75,8 +75,6 @@ namespace Sideload.Api
 
         public void OnCall(string name, Func<string, string> handler) => _handlers[name] = handler;
 
-        public IEnumerable<string> Calls => _handlers.Keys;
-
         /// <summary>The page's call; an unknown name answers null.</summary>
         public string Call(string name, string arg) => _handlers.TryGetValue(name, out var h) ? h(arg) : null;
     }

@@ -17,7 +17,7 @@ namespace Sideload.Api
         /// <summary>Registers a phone app whose page is the bundle's embedded index.html.</summary>
         public static AppHandle Register(string appId, string bundle, string title, string label)
         {
-            var app = new AppHandle(appId, new Bundle(bundle), title, label);
+            var app = new AppHandle(appId, new Bundle(bundle));
             CallTarget.Targets[appId] = app;
             return app;
         }
@@ -28,7 +28,7 @@ namespace Sideload.Api
     {
         public static SurfaceHandle Open(string id, string bundle, string title)
         {
-            var surface = new SurfaceHandle(id, new Bundle(bundle), title);
+            var surface = new SurfaceHandle(id, new Bundle(bundle));
             CallTarget.Targets[id] = surface;
             return surface;
         }
@@ -81,11 +81,9 @@ namespace Sideload.Api
 
     public sealed class AppHandle : CallTarget
     {
-        public string Title { get; }
-        public string Label { get; }
         public string[] Orientations { get; private set; } = { "portrait" };
 
-        internal AppHandle(string id, Bundle bundle, string title, string label) : base(id, bundle) { Title = title; Label = label; }
+        internal AppHandle(string id, Bundle bundle) : base(id, bundle) { }
 
         public void Orientation(params string[] orientations) => Orientations = orientations;
     }
@@ -96,13 +94,12 @@ namespace Sideload.Api
     /// <summary>A mounted page: calls, events and pictures for it, and Close to take it down.</summary>
     public sealed class SurfaceHandle : CallTarget
     {
-        public string Title { get; }
         /// <summary>Every event sent to the page, in order, as (name, JSON payload).</summary>
         public List<(string name, string payload)> Events { get; } = new();
         /// <summary>The pictures the page shows as s1://name.</summary>
         public Dictionary<string, byte[]> Images { get; } = new();
 
-        internal SurfaceHandle(string id, Bundle bundle, string title) : base(id, bundle) { Title = title; }
+        internal SurfaceHandle(string id, Bundle bundle) : base(id, bundle) { }
 
         public void Emit(string name, string payload)
         {

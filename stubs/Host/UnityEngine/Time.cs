@@ -7,7 +7,6 @@ namespace UnityEngine
         public const float FrameSeconds = 1f / 60f;
 
         public static int frameCount { get; private set; }
-        public static float deltaTime => FrameSeconds;
         public static float time { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
 

@@ -83,7 +83,9 @@ namespace WelteNia.UI
                     var pos = e.sr.content.anchoredPosition;
                     // Frame-rate independent ease: at 60 fps each frame covers about 23% of the
                     // remaining distance.
-                    float y = Mathf.Lerp(pos.y, Mathf.Clamp(e.target, 0f, max), 1f - Mathf.Exp(-Ease * dt));
+                    // The target is kept inside the range, which can shrink while the animation runs.
+                    e.target = Mathf.Clamp(e.target, 0f, max);
+                    float y = Mathf.Lerp(pos.y, e.target, 1f - Mathf.Exp(-Ease * dt));
                     // Snaps within half a pixel so the animation ends.
                     if (Mathf.Abs(y - e.target) < 0.5f)
                     {

@@ -87,6 +87,16 @@ namespace Personify.Tests
                 p => (string)p["code"] == "seat_missing");
             Run("frames 60");
             Assert.Null(OnDisk(folder)["npcs"][0]["schedule"]);
+
+            // Entries of the wrong shape are passed over, and the lint still answers.
+            JToken Lint(string path, JToken value) =>
+                EditorCall("project.set", new JObject { ["ids"] = new JArray(id), ["path"] = path, ["value"] = value }.ToString())["problems"];
+            Assert.Empty(Lint("relationships.connections", new JArray(new JObject())));
+            Assert.Empty(Lint("appearance.faceLayers", new JArray("face.png")));
+            Assert.Empty(Lint("supplier", new JObject { ["items"] = new JArray("ogkushseed") }));
+            Assert.Empty(Lint("spawn", "here"));
+            Assert.Empty(Lint("spawn", new JObject { ["physical"] = "yes" }));
+            Assert.Contains(Lint("name", new JObject()), p => (string)p["code"] == "npc_name_missing");
         }
 
         [Fact]
@@ -108,7 +118,10 @@ namespace Personify.Tests
             Assert.True((bool)restored["ok"]);
             Assert.Single(restored["project"]["npcs"]);
             Assert.Single(OnDisk(folder)["npcs"]);
-            Assert.Equal(3, EditorCall("project.history").Count());
+            // The state before the restore keeps its reading when the editing goes on.
+            Add("Three");
+            Run("frames 60");
+            Assert.Equal(new[] { 2, 2, 2, 1 }, EditorCall("project.history").Select(h => (int)h["npcs"]));
             Assert.Equal("restore_failed", (string)EditorCall("project.restore", "19990101-000000-000")["error"]);
         }
 

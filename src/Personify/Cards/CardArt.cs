@@ -181,7 +181,8 @@ namespace Personify.Cards
                     var asm = typeof(CardArt).Assembly;
                     var font = new Font();
 
-                    var man = JObject.Parse(new StreamReader(Resource(asm, name + ".json")).ReadToEnd());
+                    JObject man;
+                    using (var r = new StreamReader(Resource(asm, name + ".json"))) man = JObject.Parse(r.ReadToEnd());
                     // The atlas is one byte of coverage per pixel, with rows "width" bytes apart.
                     font._aw = (int)man["width"];
                     using (var z = new ZLibStream(Resource(asm, name + ".bin"), CompressionMode.Decompress))

@@ -212,6 +212,10 @@ namespace Personify.Project
             var seg = Split(path);
             if (seg == null) return false;
             JToken cursor = root;
+            // The first container made on the way is hung in only after the value is written, so
+            // a write that fails leaves the document as it was.
+            JToken top = null, topParent = null;
+            string topKey = null;
             for (int i = 0; i < seg.Length - 1; i++)
             {
                 var key = seg[i];
@@ -222,7 +226,8 @@ namespace Personify.Project
                     // The next segment picks the container. On {}, "npcs.0.id" produces
                     // {"npcs":[{"id":value}]}.
                     next = IsIndex(seg[i + 1]) ? (JToken)new JArray() : new JObject();
-                    if (!Put(cursor, key, next)) return false;
+                    if (top == null) { top = next; topParent = cursor; topKey = key; }
+                    else if (!Put(cursor, key, next)) return false;
                 }
                 cursor = next;
             }
@@ -233,7 +238,7 @@ namespace Personify.Project
             if (leaf != null && JToken.DeepEquals(leaf, v)) return false;         // nothing changed
             // Cloning leaves the caller's token unattached, so the same value can go to several
             // targets.
-            return Put(cursor, seg[seg.Length - 1], v.DeepClone());
+            return Put(cursor, seg[seg.Length - 1], v.DeepClone()) && (top == null || Put(topParent, topKey, top));
         }
 
         // Removes a property / array element. Removing a missing path is not an error (returns false).

@@ -137,7 +137,7 @@ namespace Personify.Project
                         ["maxOrderLimit"] = 500,
                     };
                 // Only an explicit false is changed to true; a missing value is left alone.
-                if (n["spawn"] is JObject sp && (bool?)sp["physical"] == false) sp["physical"] = true;
+                if (n["spawn"] is JObject sp && sp["physical"] is JValue { Value: false }) sp["physical"] = true;
             }
         }
 
@@ -179,7 +179,7 @@ namespace Personify.Project
             {
                 if (!(t?["relationships"]?["connections"] is JArray c)) continue;
                 for (int i = c.Count - 1; i >= 0; i--)
-                    if (gone.Contains((string)c[i] ?? "")) c.RemoveAt(i);
+                    if (gone.Contains((string)(c[i] as JValue) ?? "")) c.RemoveAt(i);
             }
             return removed;
         }

@@ -113,7 +113,7 @@ namespace Personify.Project
                     if (!(n["supplier"] is JObject)) n["supplier"] = new JObject { ["items"] = new JArray("ogkushseed"), ["minOrderLimit"] = 100, ["maxOrderLimit"] = 500 };
                     // Only an explicit physical: false is turned to true. A missing key or a
                     // missing spawn block is left untouched.
-                    if (n["spawn"] is JObject s && (bool?)s["physical"] == false)
+                    if (n["spawn"] is JObject s && s["physical"] is JValue { Value: false })
                         s["physical"] = true;
                     break;
 
@@ -157,7 +157,7 @@ namespace Personify.Project
             {
                 if (t?["relationships"]?["connections"] is JArray c)
                     for (int i = c.Count - 1; i >= 0; i--)
-                        if (gone.Contains((string)c[i] ?? "")) c.RemoveAt(i);
+                        if (gone.Contains((string)(c[i] as JValue) ?? "")) c.RemoveAt(i);
             }
             return removed;
         }

@@ -106,15 +106,18 @@ namespace Personify.Project
             Directory.CreateDirectory(tmp);
             try
             {
-                // The trailing separator stops a sibling such as tmpX from passing the prefix
+                // Entries go under a folder named for the zip, so a pack at the archive root whose
+                // manifest has no name is named for the zip.
+                string into = Path.Combine(tmp, Path.GetFileNameWithoutExtension(zip));
+                // The trailing separator stops a sibling such as intoX from passing the prefix
                 // check.
-                string root = Path.GetFullPath(tmp) + Path.DirectorySeparatorChar;
+                string root = Path.GetFullPath(into) + Path.DirectorySeparatorChar;
                 using (ZipArchive a = ZipFile.OpenRead(zip))
                 {
                     foreach (ZipArchiveEntry e in a.Entries)
                     {
                         // Archive path traversal: an entry escaping the destination is refused.
-                        string dst = Path.GetFullPath(Path.Combine(tmp, e.FullName));
+                        string dst = Path.GetFullPath(Path.Combine(into, e.FullName));
                         if (!dst.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                         {
                             ProjectLog.Warn("[import] " + zip + ": entry '" + e.FullName + "' points outside the archive - skipped.");

@@ -85,13 +85,16 @@ namespace Personify.Project
             Directory.CreateDirectory(temp);
             try
             {
-                // The trailing separator makes the prefix test exact. A sibling such as "<temp>x"
-                // cannot pass, and entries whose ".." segments resolve outside temp are skipped.
-                string baseFull = Path.GetFullPath(temp) + Path.DirectorySeparatorChar;
+                // Entries go under a folder named for the zip, so a pack at the archive root whose
+                // manifest has no name is named for the zip.
+                string root = Path.Combine(temp, Path.GetFileNameWithoutExtension(zip));
+                // The trailing separator makes the prefix test exact. A sibling such as "<root>x"
+                // cannot pass, and entries whose ".." segments resolve outside root are skipped.
+                string baseFull = Path.GetFullPath(root) + Path.DirectorySeparatorChar;
                 using (ZipArchive za = ZipFile.OpenRead(zip))
                     foreach (ZipArchiveEntry e in za.Entries)
                     {
-                        string target = Path.GetFullPath(Path.Combine(temp, e.FullName));
+                        string target = Path.GetFullPath(Path.Combine(root, e.FullName));
                         if (!target.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
                         { ProjectLog.Warn($"[import] {zip}: entry '{e.FullName}' points outside the archive - skipped."); continue; }
                         // Entries ending in a slash are directories and have no content to

@@ -71,7 +71,7 @@ namespace Personify.Project
         public HashSet<string> NpcIds()
         {
             HashSet<string> ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (JToken t in Npcs) if (t is JObject o && !string.IsNullOrWhiteSpace((string)o["id"])) ids.Add((string)o["id"]);
+            foreach (JToken t in Npcs) if (t is JObject o && !string.IsNullOrWhiteSpace((string)(o["id"] as JValue))) ids.Add((string)o["id"]);
             return ids;
         }
 

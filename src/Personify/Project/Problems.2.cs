@@ -65,8 +65,8 @@ public static class Problems
             // An entry that is not an object gets no other check, so the later rules can treat n
             // as a JObject.
             if (p.Npcs[i] is not JObject n) { Add(list, "error", "npc_invalid", i, "pack", null, null, $"Entry {i + 1} in the NPC list is not an NPC."); continue; }
-            string id = (string)n["id"];
-            string name = (string)n["name"];
+            string id = (string)(n["id"] as JValue);
+            string name = (string)(n["name"] as JValue);
             if (string.IsNullOrWhiteSpace(name))
                 Add(list, "error", "npc_name_missing", i, "look", "name", null,
                     "An NPC has no name.");
@@ -124,7 +124,7 @@ public static class Problems
                 if (a[key] is JArray arr)
                     foreach (var l in arr)
                     {
-                        string f = (string)l?["file"];
+                        string f = (string)(l as JObject)?["file"];
                         if (!string.IsNullOrWhiteSpace(f) && !FileInProject(p, f))
                             Add(list, "error", "file_missing", i, "look", $"appearance.{key}", f,
                                 $"Picture '{f}' is missing from the project.");
@@ -216,7 +216,7 @@ public static class Problems
                 Add(list, "warning", "supplier_no_items", i, "role", "supplier.items", null,
                     "The supplier sells nothing.");
             // Only an explicit false warns; a missing "physical" does not.
-            if ((bool?)n["spawn"]?["physical"] == false)
+            if ((n["spawn"] as JObject)?["physical"] is JValue { Value: false })
                 Add(list, "warning", "supplier_not_physical", i, "routine", "spawn.physical", null,
                     "A supplier always stands in the world; 'phone contact only' is ignored.");
         }
@@ -233,7 +233,7 @@ public static class Problems
         if (n["schedule"] is JArray schedule)
             foreach (var s in schedule)
             {
-                string building = (string)s?["building"];
+                string building = (string)(s as JObject)?["building"];
                 if (building != null && s?["doorIndex"] == null && doorless.Contains(building)
                     && string.Equals((string)s?["type"], "stayInBuilding",
                         System.StringComparison.OrdinalIgnoreCase))
@@ -299,8 +299,9 @@ public static class Problems
         if (conns != null)
             foreach (var c in conns)
             {
-                string s = (string)c;
-                // Blank entries are neither reported nor counted as usable.
+                string s = (string)(c as JValue);
+                // Blank entries, and entries that are not plain values, are neither reported nor
+                // counted as usable.
                 if (string.IsNullOrWhiteSpace(s)) continue;
                 // With a null id this never matches, so the entry falls through to the other
                 // checks.
@@ -313,7 +314,7 @@ public static class Problems
                 else real++;
             }
         // Only an explicit false for "unlocked" warns; a missing value does not.
-        if (Role(n) == "customer" && (bool?)rel?["unlocked"] == false && real == 0)
+        if (Role(n) == "customer" && rel?["unlocked"] is JValue { Value: false } && real == 0)
             Add(list, "warning", "customer_no_connection", i, "relations", "relationships.unlocked", null,
                 "A customer locked from the start needs a connection in the game, or it can never be unlocked.");
     }

@@ -42,8 +42,8 @@ namespace Personify.Project
                 // An entry that is not a JSON object skips all further checks, so its index yields
                 // only this one problem.
                 if (n == null) { Add(list, "error", "npc_invalid", i, "pack", null, null, $"Entry {i + 1} in the NPC list is not an NPC."); continue; }
-                var id = (string)n["id"];
-                var name = (string)n["name"];
+                var id = (string)(n["id"] as JValue);
+                var name = (string)(n["name"] as JValue);
 
                 if (string.IsNullOrWhiteSpace(name)) Add(list, "error", "npc_name_missing", i, "look", "name", null, "An NPC has no name.");
                 // The name is quoted even when it is null or blank, which gives "'' has no id.".
@@ -80,7 +80,7 @@ namespace Personify.Project
                         {
                             // Layers that are not objects or have no file are skipped rather than
                             // reported.
-                            var file = (string)layer?["file"];
+                            var file = (string)(layer as JObject)?["file"];
                             if (!string.IsNullOrWhiteSpace(file) && !FileInProject(p, file))
                                 Add(list, "error", "file_missing", i, "look", "appearance." + key, file, "Picture '" + file + "' is missing from the project.");
                         }
@@ -144,7 +144,7 @@ namespace Personify.Project
                     Add(list, "warning", "supplier_no_items", i, "role", "supplier.items", null, "The supplier sells nothing.");
                 // 공급자는 항상 지정 위치에 선다 — spawn.physical:false로 두면 전화 연락처로만 살아서
                 // "대화해서 주문"이 성립하지 않는다.
-                if ((bool?)n["spawn"]?["physical"] == false)
+                if ((n["spawn"] as JObject)?["physical"] is JValue { Value: false })
                     Add(list, "warning", "supplier_not_physical", i, "routine", "spawn.physical", null, "A supplier always stands in the world; 'phone contact only' is ignored.");
             }
         }
@@ -158,9 +158,8 @@ namespace Personify.Project
             if (conns != null)
                 foreach (var c in conns)
                 {
-                    // A connection that is not a plain string makes this cast throw, and Check
-                    // does not catch it.
-                    var cid = (string)c;
+                    // A connection that is not a plain value counts as blank.
+                    var cid = (string)(c as JValue);
                     if (string.IsNullOrWhiteSpace(cid)) continue;
                     // Counts every non-blank connection, including self links and unknown ones, so
                     // any listed id suppresses the customer warning below.
@@ -171,7 +170,7 @@ namespace Personify.Project
                         Add(list, "warning", "connection_unknown", i, "relations", "relationships.connections", cid, "Connection '" + cid + "' is not in the game or this pack.");
                 }
             // A missing unlocked flag counts as locked.
-            if ((bool?)rel?["unlocked"] != true && Role(n) == "customer" && real == 0)
+            if (!(rel?["unlocked"] is JValue { Value: true }) && Role(n) == "customer" && real == 0)
                 Add(list, "warning", "customer_no_connection", i, "relations", "relationships.connections", null, "A locked customer without connections never takes a sample.");
         }
 

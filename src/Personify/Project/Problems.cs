@@ -38,7 +38,7 @@ namespace Personify.Project
                 // Exact matches are tried first, so a suffix match can never win over an exact
                 // one.
                 foreach (string s in _seatPaths) if (string.Equals(s, p, StringComparison.OrdinalIgnoreCase)) return s;             // exact
-                foreach (string s in _seatPaths) if (s.EndsWith(p, StringComparison.OrdinalIgnoreCase)) return s;                  // "Aisle3/1770a4a21cf6" -> full
+                foreach (string s in _seatPaths) if (s.EndsWith("/" + p, StringComparison.OrdinalIgnoreCase)) return s;            // "Aisle3/1770a4a21cf6" -> full
             }
             // bare seat name: the first path ending in it
             if (!string.IsNullOrWhiteSpace(name) && _seatNames.Contains(name.Trim()))

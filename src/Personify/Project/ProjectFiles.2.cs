@@ -192,9 +192,11 @@ namespace Personify.Project
                 // entry.
                 if (File.ReadAllText(files[files.Count - 1]) == json) return;   // 바뀐 게 없으면 남기지 않는다
             }
-            // Millisecond precision keeps forced snapshots taken in quick succession from
-            // colliding in most cases.
-            var id = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff");
+            // Millisecond precision orders the entries; a forced snapshot in the same millisecond
+            // as the last one takes the next free millisecond.
+            var at = DateTime.UtcNow;
+            while (File.Exists(Path.Combine(h, at.ToString("yyyyMMdd-HHmmss-fff") + ".json"))) at = at.AddMilliseconds(1);
+            var id = at.ToString("yyyyMMdd-HHmmss-fff");
             File.WriteAllText(Path.Combine(h, id + ".json"), json);
             files.Add(Path.Combine(h, id + ".json"));
             // Trims from the oldest end. With 51 files, only the first one is deleted. Failures
@@ -233,9 +235,9 @@ namespace Personify.Project
                 // window. Its result is ignored, so restore continues even if this save fails.
                 Save(p, true, true);
                 p.Manifest = back;
-                // No snapshot is taken of the restored content itself; the next normal save
-                // records it.
-                var ok = Save(p, false, false);
+                // The restored content is forced into an entry of its own, so later saves within
+                // the spacing merge into it and not into the snapshot just taken.
+                var ok = Save(p, true, true);
                 if (ok) ProjectLog.Info($"[project] '{p.Folder}' restored to {historyId}.");
                 return ok;
             }

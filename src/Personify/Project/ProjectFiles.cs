@@ -202,7 +202,11 @@ public static class ProjectFiles
             }
             if (File.ReadAllText(existing[existing.Count - 1]) == json) return;
         }
-        string stamp = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff");
+        // Two forced readings in one millisecond would share a name; the later one takes the next
+        // free millisecond.
+        DateTime at = DateTime.UtcNow;
+        while (File.Exists(Path.Combine(history, at.ToString("yyyyMMdd-HHmmss-fff") + ".json"))) at = at.AddMilliseconds(1);
+        string stamp = at.ToString("yyyyMMdd-HHmmss-fff");
         File.WriteAllText(Path.Combine(history, stamp + ".json"), json);
         existing.Add(Path.Combine(history, stamp + ".json"));
         // Counts the new reading. With 51 files, only the oldest, existing[0], is deleted. A
@@ -234,7 +238,7 @@ public static class ProjectFiles
         return list;
     }
 
-    /// <summary>Sets a project back to one of its readings: the file is read first, then the current state is filed as a reading of its own and the old one becomes the file.</summary>
+    /// <summary>Sets a project back to one of its readings: the file is read first, then the current state is filed as a reading of its own and the old one becomes the file and a reading after it.</summary>
     public static bool Restore(PackProject p, string historyId)
     {
         // GetFileName drops any directory part of the id, so only files in the history folder can
@@ -250,9 +254,9 @@ public static class ProjectFiles
             // not checked.
             Save(p, true, true);
             p.Manifest = back;
-            // No snapshot here, or the restored state would overwrite the forced reading just
-            // filed.
-            bool ok = Save(p, false, false);
+            // The restored state is forced into a reading of its own too, so the saves that follow
+            // within the spacing fold into it and not into the reading just filed.
+            bool ok = Save(p, true, true);
             if (ok) ProjectLog.Info($"[project] '{p.Folder}' restored to {historyId}.");
             return ok;
         }

@@ -109,8 +109,8 @@ internal static class PhoneState
             // Only format version 2 projects are searched; other versions are skipped even if they
             // hold the NPC.
             if (project.formatVersion != 2) continue;
-            var ppn = ProjectFiles.Load(project.folder, false);
-            var npc = ppn?.FindNpc(npcId);
+            var loaded = ProjectFiles.Load(project.folder, false);
+            var npc = loaded?.FindNpc(npcId);
             if (npc != null)
             {
                 // The NPC's id is taken from the project, not the marker, so the stored id keeps

@@ -172,8 +172,8 @@ namespace Personify.Host
             var id = (string)npc["id"];
 
             // the npc entry as the install manifest holds it
-            var go = p.InstallManifest()["npcs"] as JArray;
-            var item = go?.OfType<JObject>().FirstOrDefault(o => (string)o["id"] == id);
+            var npcs = p.InstallManifest()["npcs"] as JArray;
+            var item = npcs?.OfType<JObject>().FirstOrDefault(o => (string)o["id"] == id);
             if (item == null)
             {
                 Core.Log.Warning($"[cards] '{id}' is not in the install manifest.");

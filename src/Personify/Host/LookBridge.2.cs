@@ -262,12 +262,12 @@ namespace Personify.Host
         /// </summary>
         internal static string CapturePortrait(PackProject p, JObject npc)
         {
-            var idP = (string)npc["id"];
+            var id = (string)npc["id"];
             // Face rendering uses the same preview character, so a portrait taken now would catch
             // a half-drawn face.
             if (Faces.Busy)
             {
-                Core.Log.Warning("[portrait] '" + idP + "': refused while faces are rendering on the preview character.");
+                Core.Log.Warning("[portrait] '" + id + "': refused while faces are rendering on the preview character.");
                 return null;
             }
             // 256 pixels square is the contact picture size; RenderHead has already logged any
@@ -279,16 +279,16 @@ namespace Personify.Host
             {
                 // The id is used as the file name as it stands, and an existing portrait is
                 // overwritten.
-                var rel = "portraits/" + idP + ".png";
-                var dest = Path.Combine(p.Dir, "portraits", idP + ".png");
+                var rel = "portraits/" + id + ".png";
+                var dest = Path.Combine(p.Dir, "portraits", id + ".png");
                 Directory.CreateDirectory(Path.GetDirectoryName(dest));
                 File.WriteAllBytes(dest, png);
-                Core.Log.Msg($"[portrait] '{idP}': contact picture written to {dest} ({png.Length} bytes).");
+                Core.Log.Msg($"[portrait] '{id}': contact picture written to {dest} ({png.Length} bytes).");
                 return rel;
             }
             catch (Exception ex)
             {
-                Core.Log.Error($"[portrait] '{idP}': writing the contact picture failed ({ex.GetType().Name}: {ex.Message}).");
+                Core.Log.Error($"[portrait] '{id}': writing the contact picture failed ({ex.GetType().Name}: {ex.Message}).");
                 return null;
             }
         }
@@ -297,18 +297,18 @@ namespace Personify.Host
         internal static byte[] RenderHead(PackProject p, JObject npc, int size, string tag,
             bool apply = true)
         {
-            var idP = (string)npc["id"];
+            var id = (string)npc["id"];
             // With apply false the caller has already dressed the preview and it is rendered as it
             // is.
             if (apply && !Apply(p, npc))
             {
-                Core.Log.Warning($"[{tag}] '{idP}': the preview character is not available.");
+                Core.Log.Warning($"[{tag}] '{id}': the preview character is not available.");
                 return null;
             }
             var head = Preview.HeadTransform();
             if (head == null)
             {
-                Core.Log.Warning($"[{tag}] '{idP}': no head bone on the preview character.");
+                Core.Log.Warning($"[{tag}] '{id}': no head bone on the preview character.");
                 return null;
             }
             GameObject camGo = null;
@@ -347,7 +347,7 @@ namespace Personify.Host
             }
             catch (System.Exception e)
             {
-                Core.Log.Error($"[{tag}] '{idP}': rendering the head failed ({e.GetType().Name}: {e.Message}).");
+                Core.Log.Error($"[{tag}] '{id}': rendering the head failed ({e.GetType().Name}: {e.Message}).");
                 return null;
             }
             finally

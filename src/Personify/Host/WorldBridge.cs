@@ -129,7 +129,7 @@ internal static class WorldBridge
         }
         // A missing x or z counts as 0. The height starts at 0 and comes from the snap.
         UnityEngine.Vector3 point = world.SnapToGround(
-            new UnityEngine.Vector3((float?)req["x"] ?? 0f, 0f, (float?)req["z"] ?? 0f), out bool ok);
+            new UnityEngine.Vector3((float?)req["x"] ?? 0f, 0f, (float?)req["z"] ?? 0f), out bool snapped);
         // ok is true whenever a world exists, and whether the point can be walked on is in
         // walkable. A point outside every region gets "".
         return new JObject
@@ -139,7 +139,7 @@ internal static class WorldBridge
             ["y"] = Math.Round((double)point.y, 2),
             ["z"] = Math.Round((double)point.z, 2),
             ["region"] = world.RegionAt(point) ?? "",
-            ["walkable"] = ok,
+            ["walkable"] = snapped,
         };
     }
 }

@@ -123,7 +123,7 @@ namespace Personify.Project
             JObject ed = p.Editor;
             string folder = ProjectFiles.Sanitize(p.Name);
             // Thunderstore names may only contain letters, digits and underscore
-            string safe = Regex(folder.Replace(' ', '_'));
+            string safe = PackageName(folder.Replace(' ', '_'));
             string version = NormalizeVersion((string)ed["modVersion"]);
             string path = Path.Combine(exportsRoot, safe + "-" + version + ".zip");
             try
@@ -193,7 +193,7 @@ namespace Personify.Project
             using (Stream s = zip.CreateEntry(name, CompressionLevel.Optimal).Open()) s.Write(data, 0, data.Length);
         }
 
-        static string Regex(string s)
+        static string PackageName(string s)
         {
             StringBuilder b = new StringBuilder();
             // Only ASCII letters and digits are kept; everything else becomes '_'. For example,

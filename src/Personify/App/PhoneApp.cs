@@ -236,9 +236,8 @@ public static class PhoneApp
         {
             try
             {
-                // The double cast converts the JToken to float, then constructs the vector; a
-                // non-numeric entry throws and is logged, leaving the line without a place.
-                Vector3 pos = new Vector3((float)(float)p[0], (float)(float)p[1], (float)(float)p[2]);
+                // A non-numeric entry throws and is logged, leaving the line without a place.
+                Vector3 pos = new Vector3((float)p[0], (float)p[1], (float)p[2]);
                 place = PhoneWorld.RegionAt(pos) ?? Coords(pos.x, pos.y, pos.z);
             }
             catch (Exception e)
@@ -432,7 +431,7 @@ public static class PhoneApp
                 return null;
         }
         int h = t / 100, m = t % 100;
-        return h is >= 0 and < 24 && m is >= 0 and < 60 ? h * 60 + m : (int?)null;
+        return h is >= 0 and < 24 && m is >= 0 and < 60 ? h * 60 + m : null;
     }
 
     // Steps recorded this session, per npc, oldest first - what "Undo step" may remove.

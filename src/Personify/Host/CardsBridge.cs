@@ -335,7 +335,7 @@ namespace Personify.Host
             {
                 if (list[i] is not JObject layer || layer["file"] is not JValue fv)
                     continue;
-                var rel = (string)(JToken)fv;
+                var rel = (string)fv;
                 if (string.IsNullOrWhiteSpace(rel)) continue;
 
                 var data = ReadProjectFile(p, rel, id, "layer picture");
@@ -866,7 +866,7 @@ namespace Personify.Host
 
             var id = (string)npc["id"] ?? "npc";
             // The card portrait arrives as base64 and is stored as portraits/<id>.png.
-            if (read["portrait"] is JValue pv && (string)(JToken)pv is { Length: > 0 } portrait)
+            if (read["portrait"] is JValue pv && (string)pv is { Length: > 0 } portrait)
             {
                 Write(project, "portraits/" + id + ".png", Convert.FromBase64String(portrait));
                 npc["portrait"] = "portraits/" + id + ".png";

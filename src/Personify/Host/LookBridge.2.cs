@@ -28,7 +28,7 @@ namespace Personify.Host
             {
                 Id = (string)npc["id"],
                 Name = (string)npc["name"],
-                Appearance = LookJson.ToDraft((JObject)npc),
+                Appearance = LookJson.ToDraft(npc),
             };
             return Preview.Apply(Shell(p), draft);
         }
@@ -81,7 +81,7 @@ namespace Personify.Host
                 });
             // The key names here are what the editor reads; renaming one empties that slot in the
             // editor.
-            var catalog = new JObject
+            return new JObject
             {
                 ["hair"] = List(PathCatalog.HairStyles()),
                 ["tops"] = List(PathCatalog.Tops()),
@@ -105,7 +105,6 @@ namespace Personify.Host
                     ["name"] = "Menu character",
                 }),
             };
-            return catalog;
         }
 
         /// <summary>The menu character's look, as a template.</summary>

@@ -67,8 +67,8 @@ namespace Personify.Host
             // A replacement keeps the vanilla name and id. A new NPC takes the given name, no id,
             // and the game's hints.
             var copy = Templates.Copy(p, src,
-                replace ? (string)entry.name : name,
-                replace ? (string)entry.id : null,
+                replace ? entry.name : name,
+                replace ? entry.id : null,
                 entry.id,
                 replace ? null : GameData.Hints());
             Core.Log.Msg($"[template] '{copy["id"]}' copied from vanilla '{entry.id}' ({entry.role}){(replace ? ", replaces it" : "")}.");
@@ -121,7 +121,7 @@ namespace Personify.Host
             if (entry == null) return Calls.Fail("template_missing");
             // A blank name falls back to the vanilla name, and that one value names both the
             // project and the copied NPC.
-            var packName = string.IsNullOrWhiteSpace(name) ? (string)entry.name : name.Trim();
+            var packName = string.IsNullOrWhiteSpace(name) ? entry.name : name.Trim();
             var p = ProjectFiles.Create(packName);
             if (p == null) return Calls.Fail("create_failed");
             var copy = CopyFrom(p, id, packName, replace: false);

@@ -135,9 +135,9 @@ internal static class WorldBridge
         return new JObject
         {
             ["ok"] = true,
-            ["x"] = Math.Round((double)point.x, 2),
-            ["y"] = Math.Round((double)point.y, 2),
-            ["z"] = Math.Round((double)point.z, 2),
+            ["x"] = Math.Round(point.x, 2),
+            ["y"] = Math.Round(point.y, 2),
+            ["z"] = Math.Round(point.z, 2),
             ["region"] = world.RegionAt(point) ?? "",
             ["walkable"] = snapped,
         };

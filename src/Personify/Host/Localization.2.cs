@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 namespace Personify.Host
 {
     /// <summary>
-    /// Makes the editor window speak German (#52). The strings ride embedded in the
+    /// Makes the editor window speak German. The strings ride embedded in the
     /// plugin next to the frontend.
     /// </summary>
     internal static class Localization

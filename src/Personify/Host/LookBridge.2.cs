@@ -56,7 +56,7 @@ namespace Personify.Host
                     ["path"] = o.Path,
                     ["name"] = o.Display,
                     ["group"] = o.Group ?? "",
-                    // #55: the bitmap's own colour, so the editor swatches a free bitmap without
+                    // The bitmap's own colour, so the editor swatches a free bitmap without
                     // loading catalog textures itself; #FFFFFF when there is none.
                     ["tint"] = PathCatalog.DefaultTint(o.Path) ?? "#FFFFFF",
                 }));
@@ -69,7 +69,7 @@ namespace Personify.Host
                 ["group"] = (o.Path ?? "").IndexOf("/Face/", StringComparison.OrdinalIgnoreCase) >= 0
                     ? "face" : "body",
             }));
-            // #56: the second inking source - catalogued Inkorporated tattoo art.
+            // The second inking source - catalogued Inkorporated tattoo art.
             foreach (var t in InkorporatedCatalog.All())
                 tattoos.Add(new JObject
                 {
@@ -182,7 +182,7 @@ namespace Personify.Host
             string path = null;
             if (from == "inkorporated")
             {
-                // The second inking source (#56) - a catalogued Inkorporated tattoo PNG.
+                // The second inking source - a catalogued Inkorporated tattoo PNG.
                 path = InkorporatedCatalog.ByPng(file)?.PngPath;
                 // The file name only serves as a catalog lookup; the path that gets copied always
                 // comes from the catalog.

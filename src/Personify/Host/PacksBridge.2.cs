@@ -164,7 +164,7 @@ namespace Personify.Host
         }
 
         /// <summary>
-        /// Every importable thing (#57): pack zips in the import folder, plus every
+        /// Every importable thing: pack zips in the import folder, plus every
         /// pack folder already installed - either one turns into ownable projects.
         /// </summary>
         internal static JArray Importable()
@@ -212,7 +212,7 @@ namespace Personify.Host
         }
 
         /// <summary>
-        /// #57: import a pack as own projects. The path must come from the import
+        /// Import a pack as own projects. The path must come from the import
         /// list the server itself produced - no arbitrary paths from the WebView.
         /// Returns the created project ids (folders).
         /// </summary>

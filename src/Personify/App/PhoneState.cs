@@ -108,7 +108,7 @@ internal static class PhoneState
         {
             // Only format version 2 projects are searched; other versions are skipped even if they
             // hold the NPC.
-            if (project.formatVersion != 2) continue;
+            if (project.formatVersion != PackProject.FormatVersion) continue;
             var loaded = ProjectFiles.Load(project.folder, false);
             var npc = loaded?.FindNpc(npcId);
             if (npc != null)

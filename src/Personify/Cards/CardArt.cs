@@ -295,7 +295,7 @@ namespace Personify.Cards
 
             // 2 - The body, drawn over the chart window.
             if (a.Body != null && a.Body.Length == ChartWidth * ChartHeight * 4)
-                c.Blend(a.Body, ChartWidth, Width, ChartX, ChartY);
+                c.Blend(a.Body, ChartWidth, ChartHeight, ChartX, ChartY);
 
             // 3 - A dark band across the top with the title and the booking number.
             c.Fill(0, 0, Width, 96, Ink);
@@ -314,8 +314,8 @@ namespace Personify.Cards
 
             // 4 - The dark panel with the facts on it.
             int sy = ChartY + ChartHeight + 20, sh = Height - sy - 64;
-            c.Fill(60, sy, 780, sh, Ink);
-            c.Fill(60, sy, 18, sh, Hex(RoleColorHex(a.Role)));
+            c.Fill(ChartX, sy, ChartWidth, sh, Ink);
+            c.Fill(ChartX, sy, 18, sh, Hex(RoleColorHex(a.Role)));
 
             // Their face, in a light frame.
             int hs = 146;
@@ -330,7 +330,7 @@ namespace Personify.Cards
             // The width left of the face, starting at x 100: 840 − 146 − 10 − 24 − 100 = 560 px.
             int textWidth = 840 - hs - 10 - 24 - 100;
             string nm = (a.Name ?? "Unknown").ToUpperInvariant();
-            // Scale the face down rather than cutting it: nobody's name loses a letter to fit on
+            // Scale the name down rather than cutting it: nobody's name loses a letter to fit on
             // a card, and nobody's card grows a second line to hold it.
             float nameScale = Math.Min(0.78f, textWidth / Math.Max(1f, heavy.Measure(nm, 1f)));
             // The name is measured at scale 1, so the ratio is the largest scale that fits, capped
@@ -350,9 +350,9 @@ namespace Personify.Cards
                 small.Draw(c, Fit(small, lineage, textWidth, 0.80f), 100, sy + 154, Muted, 0.80f);
             }
 
-            small.Draw(c, "npc-cards.example/c/" + a.Code, 60, Height - 22, Vinyl, 1f);
+            small.Draw(c, "npc-cards.example/c/" + a.Code, ChartX, Height - 22, Vinyl, 1f);
             float tagw = small.Measure("NPC CARD", 0.90f, 2);
-            small.Draw(c, "NPC CARD", Width - 60 - (int)tagw, Height - 22, Muted, 0.90f, 2);
+            small.Draw(c, "NPC CARD", Width - ChartX - (int)tagw, Height - 22, Muted, 0.90f, 2);
 
             return c.Pixels;
         }

@@ -511,7 +511,7 @@ namespace Personify.Host
             // The centre rises together with half, so the feet stay on the bottom edge. Output is
             // 780 × 900, rendered at 1560 × 1800.
             return Shoot(root, feet + Vector3.up * half, Editor.Preview.FacingDirection(), true,
-                half, 3f, 780, 900, id, "body");
+                half, 3f, CardArt.ChartWidth, CardArt.ChartHeight, id, "body");
         }
 
         /// <summary>

@@ -104,7 +104,7 @@ namespace Personify.Project
             if (m["npcs"] is JArray a) foreach (JToken t in a) if (t is JObject o) o.Remove(EditorKey);
             // Example: schemaVersion 3 with one NPC that has a voice block becomes 4. A pack
             // declaring 5 stays 5. A missing value counts as 1 and becomes 3.
-            int required = UsesSchema4(m) ? 4 : 3;       // never lower a pack that already asks for what it uses
+            int required = UsesSchema4(m) ? 4 : SchemaVersion;       // never lower a pack that already asks for what it uses
             if ((m["schemaVersion"]?.Value<int?>() ?? 1) < required) m["schemaVersion"] = required;
             // A missing or null autoRegister becomes true, while an explicit false is kept.
             if (m["autoRegister"] == null || m["autoRegister"].Type == JTokenType.Null) m["autoRegister"] = true;

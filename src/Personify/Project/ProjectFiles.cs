@@ -70,7 +70,7 @@ public static class ProjectFiles
                     var project = Load(folder, migrate: false);
                     if (project != null)
                         list.Add(new ProjectSummary { folder = folder, name = project.Name,
-                                                      npcs = project.Npcs.Count, formatVersion = 2,
+                                                      npcs = project.Npcs.Count, formatVersion = PackProject.FormatVersion,
                                                       install = installState?.Invoke(project) ?? "not_installed" });
                 }
                 else if (File.Exists(Path.Combine(dir, "project.json")))
@@ -145,7 +145,7 @@ public static class ProjectFiles
             // changes only on the next save.
             if (m["npcs"] is not JArray) m["npcs"] = new JArray();
             var editor = p.Editor;
-            if (editor["formatVersion"] == null) editor["formatVersion"] = 2;
+            if (editor["formatVersion"] == null) editor["formatVersion"] = PackProject.FormatVersion;
             return p;
         }
         catch (Exception e) { ProjectLog.Error($"[project] loading '{folder}' failed: {e.Message}"); return null; }

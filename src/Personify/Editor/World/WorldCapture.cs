@@ -107,7 +107,7 @@ public static class WorldCapture
 
         NavGround ground = null;
         // Samples the extent at 2 m steps over several frames. The callback may leave ground null.
-        yield return NavGround.Sample(w.MinX, w.MinZ, w.MaxX, w.MaxZ, 2f, g => ground = g);
+        yield return NavGround.Sample(w.MinX, w.MinZ, w.MaxX, w.MaxZ, NavGround.DefaultCell, g => ground = g);
         if (ground == null) Core.Log?.Warning("[world] no walkable ground found - map clicks keep a flat height.");
         // The capture is saved even without ground, so places and regions stay usable.
         WorldData.Save(w, art, ground);
